@@ -22,6 +22,7 @@ namespace PlutoNamespace
         protected override void OnStart(string[] args)
         {
             bKeepRunning = true;
+            new System.Threading.Thread(MainExecution).Start();
             base.OnStart(args);
         }
 
@@ -80,8 +81,15 @@ namespace PlutoNamespace
 
         static void Main(string[] args)
         {
-          // Main runs the loop directly.
-          MainExecution();
+          // On a console Main runs the loop directly; otherwise the service manager calls OnStart.
+          if (Environment.UserInteractive)
+          {
+              MainExecution();
+          }
+          else
+          {
+              ServiceBase.Run(new GenericServiceMain() { CanShutdown = true });
+          }
         }
     }
 
