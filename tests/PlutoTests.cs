@@ -22,10 +22,10 @@ namespace PlutoTests
         }
 
         // Starts the service with the heard lines as its microphone, waits until it has spoken the
-        // expected lines, then stops it and returns what it spoke.
-        private static string Talk(string heard, params string[] spoken)
+        // expected lines, stops it and checks that it spoke those lines and no others.
+        private static void Talk(string heard, params string[] spoken)
         {
-            string expected = Lines(spoken);
+            string expected = string.Concat(Array.ConvertAll(spoken, line => line + Environment.NewLine));
             TextWriter console = Console.Out;
             StringWriter output = new StringWriter();
             Console.SetIn(new StringReader(heard));
@@ -44,18 +44,13 @@ namespace PlutoTests
             {
                 Console.SetOut(console);
             }
-            return output.ToString();
-        }
-
-        private static string Lines(params string[] lines)
-        {
-            return string.Concat(Array.ConvertAll(lines, line => line + Environment.NewLine));
+            Assert.Equal(expected, output.ToString());
         }
 
         [Fact]
         public void StatementIsRepliedOnceAfterTheWakeWord()
         {
-            Assert.Equal(Lines("yes", "HELLO THERE", "yes"), Talk("hello\nPluto\nhello\nhello\nPluto", "yes", "HELLO THERE", "yes"));
+            Talk("hello\nPluto\nhello\nhello\nPluto", "yes", "HELLO THERE", "yes");
         }
 
         [Fact]
@@ -63,8 +58,8 @@ namespace PlutoTests
         {
             string notes = Path.Combine(Environment.CurrentDirectory, "notes.txt");
             File.Delete(notes);
-            Assert.Equal(Lines("yes", "ok ", "yes"), Talk("Pluto\ntake a note\ntake a note\nPluto", "yes", "ok ", "yes"));
-            for (int i = 0; i < 50 && !File.Exists(notes); i++)
+            Talk("Pluto\ntake a note\ntake a note\nPluto", "yes", "ok ", "yes");
+            for (int i = 0; i < 50 && !(File.Exists(notes) && new FileInfo(notes).Length > 0); i++)
             {
                 Thread.Sleep(100);
             }
@@ -74,7 +69,7 @@ namespace PlutoTests
         [Fact]
         public void VoiceCommandWithoutItsProgramIsNotUnderstood()
         {
-            Assert.Equal(Lines("yes", "I do not understand."), Talk("Pluto\nrun missing", "yes", "I do not understand."));
+            Talk("Pluto\nrun missing", "yes", "I do not understand.");
         }
 
         [Fact]
