@@ -134,6 +134,11 @@ namespace PlutoNamespace
                             selectCommand.Add(sStatementValue[i].ToString().ToUpper().Substring(0,sStatementValue[i].ToString().IndexOf("~")));
                         }
 
+                        // A command grammar still loaded from an earlier wake word is replaced.
+                        if (null != cgr && cgr.Loaded)
+                        {
+                            _recognizer.UnloadGrammar(cgr);
+                        }
                         cgr = new Grammar(new GrammarBuilder(selectCommand));
                         cgr.Name = "commandGrammar";
                         // The recognizer is asked to pause for the update before the command

@@ -51,6 +51,7 @@ namespace PlutoTests
         public void StatementIsRepliedOnceAfterTheWakeWord()
         {
             Talk("hello\nPluto\nhello\nhello\nPluto", "yes", "HELLO THERE", "yes");
+            Talk("Pluto\nPluto\nhello\nhello", "yes", "yes", "HELLO THERE");
         }
 
         [Fact]

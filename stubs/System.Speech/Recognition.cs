@@ -47,6 +47,8 @@ namespace System.Speech.Recognition
         }
 
         public string Name { get; set; }
+
+        public bool Loaded { get; internal set; }
     }
 
     public class RecognitionResult
@@ -81,6 +83,7 @@ namespace System.Speech.Recognition
             lock (grammars)
             {
                 grammars.Add(grammar);
+                grammar.Loaded = true;
             }
         }
 
@@ -89,6 +92,7 @@ namespace System.Speech.Recognition
             lock (grammars)
             {
                 grammars.Remove(grammar);
+                grammar.Loaded = false;
             }
         }
 
