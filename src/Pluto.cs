@@ -248,14 +248,15 @@ namespace PlutoNamespace
 
                     _recognizer.SpeechRecognized +=
                       new EventHandler<SpeechRecognizedEventArgs>(_recognizer_SpeechRecognized);
-                    // Any failure up to here is caught with nothing done, leaving the process idle
-                    // in the wait loop.
+                    // Any failure up to here is passed on, so that it ends the process and is
+                    // reported instead of leaving it idle in the wait loop.
                     _recognizer.SetInputToDefaultAudioDevice();
                     // Multiple mode keeps the engine listening after each recognition.
                     _recognizer.RecognizeAsync(RecognizeMode.Multiple);
                 }
                 catch (Exception ex)
                 {
+                    throw;
                 }
             }
 
