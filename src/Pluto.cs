@@ -227,6 +227,12 @@ namespace PlutoNamespace
                 Process process = new Process();
                 process.StartInfo = processStartInfo;
                 process.Start();
+                if (processStartInfo.RedirectStandardOutput)
+                {
+                    process.BeginOutputReadLine();
+                    process.BeginErrorReadLine();
+                }
+                process.Dispose();
             }
 
             public void LoadGrammar()
