@@ -126,12 +126,12 @@ namespace PlutoNamespace
                         // read. Each entry must end with '|', as in "phrase~payload|".
                         for (int i = 0; i < sVoiceCommandValue.Length-1; i++)
                         {
-                            selectCommand.Add(sVoiceCommandValue[i].ToString().ToUpper().Substring(0,sVoiceCommandValue[i].ToString().IndexOf("~")));
+                            selectCommand.Add(sVoiceCommandValue[i].ToUpper().Substring(0,sVoiceCommandValue[i].IndexOf("~")));
                         }
 
                         for (int i = 0; i < sStatementValue.Length-1; i++)
                         {
-                            selectCommand.Add(sStatementValue[i].ToString().ToUpper().Substring(0,sStatementValue[i].ToString().IndexOf("~")));
+                            selectCommand.Add(sStatementValue[i].ToUpper().Substring(0,sStatementValue[i].IndexOf("~")));
                         }
 
                         // A command grammar still loaded from an earlier wake word is replaced.
@@ -152,11 +152,11 @@ namespace PlutoNamespace
 
                     for (int i = 0; i < sVoiceCommandValue.Length-1; i++)
                     {
-                        if (e.Result.Text.ToUpper() == sVoiceCommandValue[i].ToString().ToUpper().Substring(0, sVoiceCommandValue[i].ToString().IndexOf("~")))
+                        if (e.Result.Text.ToUpper() == sVoiceCommandValue[i].ToUpper().Substring(0, sVoiceCommandValue[i].IndexOf("~")))
                         {
                             // The payload after the first '~' is upper-cased before it is passed
                             // on as the command line.
-                            string sReplyMessage = sVoiceCommandValue[i].ToString().ToUpper().Substring(sVoiceCommandValue[i].ToString().IndexOf("~")+1);
+                            string sReplyMessage = sVoiceCommandValue[i].ToUpper().Substring(sVoiceCommandValue[i].IndexOf("~")+1);
                             string sParam1 = "";
                             string sParam2 = "";
 
@@ -173,10 +173,10 @@ namespace PlutoNamespace
                     for (int i = 0; i < sStatementValue.Length-1; i++)
                     {
 
-                        if (e.Result.Text.ToUpper() == sStatementValue[i].ToString().ToUpper().Substring(0,sStatementValue[i].ToString().IndexOf("~")))      
+                        if (e.Result.Text.ToUpper() == sStatementValue[i].ToUpper().Substring(0,sStatementValue[i].IndexOf("~")))      
                         {            
                             string sCommandLine = ""; 
-                            string sReplyMessage = sStatementValue[i].ToString().ToUpper().Substring(sStatementValue[i].ToString().IndexOf("~")+1);
+                            string sReplyMessage = sStatementValue[i].ToUpper().Substring(sStatementValue[i].IndexOf("~")+1);
 
                             if (null != sReplyMessage && sReplyMessage.Length > 0)
                             {
