@@ -157,10 +157,8 @@ namespace PlutoNamespace
                             // The payload after the first '~' is upper-cased before it is passed
                             // on as the command line.
                             string sReplyMessage = sVoiceCommandValue[i].ToUpper().Substring(sVoiceCommandValue[i].IndexOf("~")+1);
-                            string sParam1 = "";
-                            string sParam2 = "";
 
-                            ExecuteCommandLine(sReplyMessage, sParam1, sParam2);
+                            ExecuteCommandLine(sReplyMessage, "", "");
 
                             _recognizer.RequestRecognizerUpdate();
                             // After a command the command grammar is unloaded, so the wake word
@@ -175,7 +173,6 @@ namespace PlutoNamespace
 
                         if (e.Result.Text.ToUpper() == sStatementValue[i].ToUpper().Substring(0,sStatementValue[i].IndexOf("~")))      
                         {            
-                            string sCommandLine = ""; 
                             string sReplyMessage = sStatementValue[i].ToUpper().Substring(sStatementValue[i].IndexOf("~")+1);
 
                             if (null != sReplyMessage && sReplyMessage.Length > 0)
