@@ -156,9 +156,9 @@ namespace PlutoNamespace
                         {
                             // The payload after the first '~' is upper-cased before it is passed
                             // on as the command line.
-                            string sReplyMessage = sVoiceCommandValue[i].ToUpper().Substring(sVoiceCommandValue[i].IndexOf("~")+1);
+                            string sCommandLine = sVoiceCommandValue[i].ToUpper().Substring(sVoiceCommandValue[i].IndexOf("~")+1);
 
-                            ExecuteCommandLine(sReplyMessage, "", "");
+                            ExecuteCommandLine(sCommandLine, "", "");
 
                             _recognizer.RequestRecognizerUpdate();
                             // After a command the command grammar is unloaded, so the wake word
