@@ -28,7 +28,7 @@ namespace PlutoNamespace
 
         protected override void OnStop()
         {
-            int nWaitSeconds = 0;
+            int nWaitQuarterSeconds = 0;
 
             bKeepRunning = false;
             base.OnStop();
@@ -37,13 +37,13 @@ namespace PlutoNamespace
             while (true == bIsRunning)
             {
                 System.Threading.Thread.Sleep(250);
-                nWaitSeconds++;
+                nWaitQuarterSeconds++;
                 // Each pass sleeps 250 ms, so 240 passes is one minute. Another minute is
                 // requested from the service manager each time.
-                if (nWaitSeconds >= (60 * 4))
+                if (nWaitQuarterSeconds >= (60 * 4))
                 {
                     RequestAdditionalTime(1000 * 60);
-                    nWaitSeconds = 0;
+                    nWaitQuarterSeconds = 0;
                 }
             }
         }
